@@ -102,7 +102,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools
                                 
                 if (RenderTarget != null && profileColor != null)
                 {
-                    volumeProfileBrush  = ProfileColor.ToDxBrush(RenderTarget);
+                    volumeProfileBrush  = ProfileColor.ToDxBrushDT(RenderTarget);
                     volumeProfileBrush.Opacity = (float)ProfileOpacity;    
                                                 
                 }
@@ -115,8 +115,8 @@ namespace NinjaTrader.NinjaScript.DrawingTools
         [Browsable(false)]
         public string ProfileColorSerializable
         {
-            get { return Serialize.BrushToString(ProfileColor); }
-            set { ProfileColor = Serialize.StringToBrush(value); }
+            get { return SerializeBrushDT.BrushToString(ProfileColor); }
+            set { ProfileColor = SerializeBrushDT.StringToBrush(value); }
         }
 
         private double profileOpacity;
@@ -174,8 +174,8 @@ namespace NinjaTrader.NinjaScript.DrawingTools
         [Browsable(false)]
         public string VPOCLineColorSerializable
         {
-            get { return Serialize.BrushToString(VPOCLineColor); }
-            set { VPOCLineColor = Serialize.StringToBrush(value); }
+            get { return SerializeBrushDT.BrushToString(VPOCLineColor); }
+            set { VPOCLineColor = SerializeBrushDT.StringToBrush(value); }
         }
 
         private double vpocLineOpacity;
@@ -276,7 +276,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools
 
                 if (RenderTarget != null && valueAreaColor != null)
                 {
-                    valueAreaBrush  = ValueAreaColor.ToDxBrush(RenderTarget);
+                    valueAreaBrush  = ValueAreaColor.ToDxBrushDT(RenderTarget);
                     valueAreaBrush.Opacity = (float)ValueAreaOpacity;
 
                 }
@@ -289,8 +289,8 @@ namespace NinjaTrader.NinjaScript.DrawingTools
         [Browsable(false)]
         public string ValueAreaColorSerializable
         {
-            get { return Serialize.BrushToString(ValueAreaColor); }
-            set { ValueAreaColor = Serialize.StringToBrush(value); }
+            get { return SerializeBrushDT.BrushToString(ValueAreaColor); }
+            set { ValueAreaColor = SerializeBrushDT.StringToBrush(value); }
         }
 
         private double valueAreaOpacity;
@@ -383,10 +383,10 @@ namespace NinjaTrader.NinjaScript.DrawingTools
             else if (State == State.Configure) {
 
                 if (RenderTarget != null) {
-                    volumeProfileBrush = ProfileColor.ToDxBrush(RenderTarget);
+                    volumeProfileBrush = ProfileColor.ToDxBrushDT(RenderTarget);
                     volumeProfileBrush.Opacity = (float)ProfileOpacity;
 
-                    valueAreaBrush = ValueAreaColor.ToDxBrush(RenderTarget);
+                    valueAreaBrush = ValueAreaColor.ToDxBrushDT(RenderTarget);
                     valueAreaBrush.Opacity = (float)ValueAreaOpacity;
                 }   
             }
@@ -433,10 +433,10 @@ namespace NinjaTrader.NinjaScript.DrawingTools
             valueAreaBrush?.Dispose();
             if (RenderTarget != null)
             {
-                volumeProfileBrush = ProfileColor.ToDxBrush(RenderTarget);
+                volumeProfileBrush = ProfileColor.ToDxBrushDT(RenderTarget);
                 volumeProfileBrush.Opacity = (float)ProfileOpacity;
 
-                valueAreaBrush = ValueAreaColor.ToDxBrush(RenderTarget);
+                valueAreaBrush = ValueAreaColor.ToDxBrushDT(RenderTarget);
                 valueAreaBrush.Opacity = (float)ValueAreaOpacity;
             }
         }
@@ -505,7 +505,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools
 
             // Render VPOC level if enabled
             if (EnableVPOC && vpocLevel != 0) {
-                SharpDX.Direct2D1.Brush vpocBrush = VPOCLineColor.ToDxBrush(RenderTarget);
+                SharpDX.Direct2D1.Brush vpocBrush = VPOCLineColor.ToDxBrushDT(RenderTarget);
                 vpocBrush.Opacity = (float)(VPOCLineOpacity);
                 double vpocY = chartScale.GetYByValue(vpocLevel);
 
