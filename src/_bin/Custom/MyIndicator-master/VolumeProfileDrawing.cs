@@ -698,7 +698,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools
             if(priceTickSize == 0)
             { return;}
 
-            double numTicks = (high - low) / priceTickSize;
+            double numTicks = (high - low) / priceTickSize + 1; // The levels that the loop below fills
             if (numTicks == 0)
             {
                 numTicks = 1; // Avoid division by zero if high and low are the same
