@@ -21,6 +21,9 @@ public class SettingsTests
         Assert.Contains("VolumeProfileDrawing", notification);
         Assert.Contains("www.GalveVan.example", notification);
         Assert.Contains("support@GalveVan.example", notification);
+
+        // The example, as NinjaTrader, declines the tool
+        Assert.Equal(1, Program.Main(new[] { "bars.txt", "0.25", "20240102 093000", "20240102 093400" }));
     }
 
     [Fact]
