@@ -92,11 +92,11 @@ namespace NinjaTrader.NinjaScript.DrawingTools
             }
             set
             {
-                Brush  oldProfileColor  = CloneAndFreezeBrush(value);
-                if(profileColor == oldProfileColor)
+                Brush  newProfileColor  = CloneAndFreezeBrush(value);
+                if(profileColor == newProfileColor)
                     return;
                         
-                profileColor = oldProfileColor;
+                profileColor = newProfileColor;
                 volumeProfileBrush?.Dispose();
                 volumeProfileBrush = null; 
                                 
@@ -161,11 +161,11 @@ namespace NinjaTrader.NinjaScript.DrawingTools
             }
             set
             {
-                Brush oldVPOCLineColor = CloneAndFreezeBrush(value);
-                if (vpocLineColor == oldVPOCLineColor)
+                Brush newVPOCLineColor = CloneAndFreezeBrush(value);
+                if (vpocLineColor == newVPOCLineColor)
                     return;
 
-                vpocLineColor = oldVPOCLineColor;
+                vpocLineColor = newVPOCLineColor;
                 needsRecalculation = true;
                 ForceRefresh();
             }
@@ -266,11 +266,11 @@ namespace NinjaTrader.NinjaScript.DrawingTools
             }
             set
             {
-                Brush oldValueAreaColor = CloneAndFreezeBrush(value);
-                if (valueAreaColor == oldValueAreaColor)
+                Brush newValueAreaColor = CloneAndFreezeBrush(value);
+                if (valueAreaColor == newValueAreaColor)
                     return;
 
-                valueAreaColor = oldValueAreaColor;
+                valueAreaColor = newValueAreaColor;
                 valueAreaBrush?.Dispose();
                 valueAreaBrush = null;
 
