@@ -466,12 +466,12 @@ namespace NinjaTrader.NinjaScript.DrawingTools
 
             double startX = chartControl.GetXByTime(StartAnchor.Time);
             double endX = chartControl.GetXByTime(EndAnchor.Time);
-            double profileHeight = Math.Abs(endX - startX);
+            double profileWidth = Math.Abs(endX - startX);
             double maxVolume = volumeProfile.Values.Max();
             if (maxVolume == 0) return;  // Prevent division by zero
 
-            // Adjust the scaling factor to better fit the specified profile height
-            double scaleX = profileHeight / maxVolume * (ScaleFactor / 10); // Scale factor reduced for visibility
+            // Adjust the scaling factor to better fit the specified profile width
+            double scaleX = profileWidth / maxVolume * (ScaleFactor / 10); // Scale factor reduced for visibility
 
             foreach (var kvp in volumeProfile)
             {
@@ -480,8 +480,8 @@ namespace NinjaTrader.NinjaScript.DrawingTools
                 double y = chartScale.GetYByValue(price);
                 float x = (float)(volume * scaleX);
                 
-                // Ensure the x-bar does not exceed the specified profile height
-                x = Math.Min(x, (float)profileHeight);
+                // Ensure the x-bar does not exceed the specified profile width
+                x = Math.Min(x, (float)profileWidth);
 
                 // Calculate the height of the bar based on the difference between the y-coordinates of adjacent prices
                 float barHeight = Math.Abs(chartScale.GetYByValue(price + priceTickSize) - chartScale.GetYByValue(price));
