@@ -14,7 +14,6 @@ using NinjaTrader.Gui.DrawingTool;
 using SharpDX;
 using SharpDX.Direct2D1;
 using Brush = System.Windows.Media.Brush;
-using BrushDO = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
 using Condition = NinjaTrader.NinjaScript.Condition;
 using Point = System.Windows.Point;
